@@ -1,0 +1,4 @@
+namespace NeonRain
+{
+    public enum BindAction { Thrust, Brake, SteerLeft, SteerRight, AirbrakeLeft, AirbrakeRight, Boost, Respawn }
+}
