@@ -133,7 +133,7 @@ namespace NeonRain
         {
             float dt = Time.deltaTime;
             BoostPadFlash = Mathf.MoveTowards(BoostPadFlash, 0f, dt * 2f);
-            if (Phase == RacePhase.Idle || PauseMenu.Paused) return;
+            if (Phase == RacePhase.Title || PauseMenu.Paused) return;
 
             if (Phase == RacePhase.Countdown)
             {

@@ -55,7 +55,7 @@ namespace NeonRain
 
         private void OnGUI()
         {
-            if (Race == null || Race.Player == null || Race.Phase == RacePhase.NotStarted || Race.Phase == RacePhase.Finished) return;
+            if (Race == null || Race.Player == null || Race.Phase == RacePhase.Title || Race.Phase == RacePhase.Finished) return;
             EnsureStyles();
 
             float scale = Screen.height / 1080f;

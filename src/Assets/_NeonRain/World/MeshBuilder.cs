@@ -41,7 +41,7 @@ namespace NeonRain
         /// Quad in atlas space. Corner ORDER defines the face normal
         /// (right-hand rule) and winding; UV order is (a,b,c,d) = (bl,tl,tr,br).
         /// </summary>
-        public void AddQuad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Rect uv)
+        public void AddQuad(Vector3 a, Vector3 b, Vector3 c, Vector3 d, Rect uv = default)
         {
             AddQuad(a, b, c, d,
                 new Vector2(uv.xMin, uv.yMin), new Vector2(uv.xMin, uv.yMax),

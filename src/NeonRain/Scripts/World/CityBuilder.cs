@@ -32,8 +32,8 @@ namespace NeonRain
 			rng = new System.Random(seed);
 			root = new GameObject("City").transform;
 			root.SetParent(parent, false);
-			batches = new BatchSet(root, "City", lit: true);
-			unlitBatches = new BatchSet(root, "Neon", lit: false);
+			batches = new BatchSet(root, "City", castShadows: true);
+			unlitBatches = new BatchSet(root, "Neon", castShadows: false);
 			clearance = new TrackClearance(track);
 		}
 
@@ -68,7 +68,7 @@ namespace NeonRain
 						new Vector2(x, z) / 8f, new Vector2(x, z + step) / 8f,
 						new Vector2(x + step, z + step) / 8f, new Vector2(x + step, z) / 8f, Vector3.up);
 				}
-			mb.Emit(root, "Ground", mats.Ground, lit: false);
+			mb.Emit(root, "Ground", mats.Ground, castShadows: false);
 		}
 
 		// ---------- trackside buildings (both lines of the street) ----------
@@ -126,7 +126,7 @@ namespace NeonRain
 		{
 			Vector2 uvOffset = new Vector2(rng.Next(8) / 8f, rng.Next(8) / 8f);
 			batches.For(facade).AddBox(center + Vector3.up * (size.y * 0.5f), rot, size,
-				FacadeUvMeters, worldUV: false, uvOffset);
+				FacadeUvMeters, bottom: false, uvOffset);
 
 			// Crown detail: 0-3 boxes on the roof.
 			int crown = rng.Next(0, 4);

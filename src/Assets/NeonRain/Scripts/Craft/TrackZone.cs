@@ -1,5 +1,5 @@
 namespace NeonRain
 {
-    public enum TrackZone { Avenue, Alley, Skyway }
+    public enum TrackZone { Avenue, Alley, Skyway, Slum }
     public enum RacePhase { Title, Countdown, Racing, Finished }
 }

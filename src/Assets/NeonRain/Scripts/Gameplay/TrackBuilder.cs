@@ -77,7 +77,7 @@ namespace NeonRain
             // Exact collider on the ribbon.
             var mc = go.AddComponent<MeshCollider>();
             mc.sharedMesh = go.GetComponent<MeshFilter>().sharedMesh;
-            slab.Emit(root, "RoadSlab", mats.Concrete, shadows: true);
+            slab.Emit(root, "RoadSlab", mats.Concrete, castShadows: true);
         }
 
         static void FixLastQuadNormals(MeshBuilder mb, int quads, Vector3 upA, Vector3 upB)
@@ -145,7 +145,7 @@ namespace NeonRain
                 }
             }
 
-            body.Emit(root, "RailBody", mats.Metal, shadows: true);
+            body.Emit(root, "RailBody", mats.Metal, castShadows: true);
             neonL.Emit(root, "RailLeft", mats.RailMagenta);
             neonR.Emit(root, "RailMagenta", mats.RailMagenta);
 
@@ -202,10 +202,10 @@ namespace NeonRain
                 if (bottom < 3f) continue;
                 var rot = Quaternion.LookRotation(Vector3.ProjectOnPlane(f.Forward, Vector3.up).normalized, Vector3.up);
                 var basePos = new Vector3(f.Position.x, 0f, f.Position.z);
-                mb.AddBox(basePos + Vector3.up * (bottom * 0.5f), rot, new Vector3(3f, bottom, 3f), uvScale: 4f);
-                mb.AddBox(basePos + Vector3.up * (bottom - RailHeight), rot, new Vector3(f.Width + 2f, 1.8f, 2.4f), uvScale: 4f);
+                mb.AddBox(basePos + Vector3.up * (bottom * 0.5f), rot, new Vector3(3f, bottom, 3f), uvMeters: 4f);
+                mb.AddBox(basePos + Vector3.up * (bottom - RailHeight), rot, new Vector3(f.Width + 2f, 1.8f, 2.4f), uvMeters: 4f);
             }
-            mb.Emit(root, "SkywaySupports", mats.Concrete, shadows: true);
+            mb.Emit(root, "SkywaySupports", mats.Concrete, castShadows: true);
         }
 
         static void BuildGantry(TrackSpline track, WorldMaterials mats, Transform root)
@@ -236,7 +236,7 @@ namespace NeonRain
                 var p = f0.Lateral(-f0.HalfWidth + f0.Width / 24f * (i + 0.5f), 0.04f);
                 lights.AddFacingQuad(p, f0.Up, f0.Forward, f0.Width / 24f, 1.2f, GlyphAtlas.Solid);
             }
-            body.Emit(root, "Gantry", mats.Metal, shadows: true);
+            body.Emit(root, "Gantry", mats.Metal, castShadows: true);
             lights.Emit(root, "GantryLights", mats.LaneLight);
         }
 
