@@ -16,7 +16,6 @@ namespace UnityEngine
         public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
         public PhysicsMaterialCombine frictionCombine, bounceCombine;
 
-        public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
     }
 
@@ -53,7 +52,6 @@ namespace UnityEngine
         public bool enabled = true, isTrigger;
         public PhysicsMaterial sharedMaterial;
         public Collider() { Physics.colliders.Add(this); }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
     }
 
     public class BoxCollider : Collider
@@ -72,13 +70,11 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider?.transform;
     }
 
     public struct ContactPoint
     {
         public Vector3 point, normal;
-        public float separation;
     }
 
     public class Collision
@@ -128,7 +124,7 @@ namespace UnityEngine
             public int Cz(float z) => Math.Clamp((int)MathF.Floor((z - lo.z) / cell), 0, nz - 1);
         }
 
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
         {
             var key = Pair(collider1, collider2);
             if (ignore) ignored.Add(key); else ignored.Remove(key);
@@ -275,8 +271,8 @@ namespace UnityEngine
             }
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
+            QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
             float len = direction.magnitude;
@@ -297,8 +293,8 @@ namespace UnityEngine
         }
 
         // Boxes taken as their bounding spheres (the craft the chase camera looks past).
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance,
+            int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             float len = direction.magnitude;
             if (len < 1e-8f) return 0;
@@ -413,12 +409,12 @@ namespace UnityEngine
             {
                 for (int iter = 0; iter < 4; iter++)
                 {
-                    float depth = Scan(push, centre, limit, rb, null, out var n, out var col);
+                    float depth = Scan(push, centre, limit, null, out var n, out var col);
                     if (depth >= 0f) break;
                     push += n * (Skin - depth);
                     Respond(ref v, n, box, col);
                 }
-                Scan(push, centre, limit, rb, impact, out _, out _);
+                Scan(push, centre, limit, impact, out _, out _);
                 foreach (var h in hits.Values)
                     foreach (var cp in h.points) Respond(ref v, cp.normal, box, h.collider);
                 if (push != Vector3.zero) rb.transform.position += push;
@@ -439,7 +435,7 @@ namespace UnityEngine
 
         // Deepest penetration of the pushed sample points (negative when any is behind a triangle); with
         // impact given, lists every point touching or behind a triangle as a contact of that collider instead.
-        static float Scan(Vector3 push, Vector3 centre, float limit, Rigidbody rb, Vector3? impact, out Vector3 normal, out Collider col)
+        static float Scan(Vector3 push, Vector3 centre, float limit, Vector3? impact, out Vector3 normal, out Collider col)
         {
             float deepest = 0f;
             normal = Vector3.zero;
@@ -462,7 +458,7 @@ namespace UnityEngine
                         hits[s.owner] = h = new Collision { collider = s.owner, relativeVelocity = impact.Value };
                     if ((h.seen & (1L << i)) != 0) continue;
                     h.seen |= 1L << i;
-                    h.points.Add(new ContactPoint { point = p - ns * dist, normal = ns, separation = dist });
+                    h.points.Add(new ContactPoint { point = p - ns * dist, normal = ns });
                 }
             }
             return deepest;
