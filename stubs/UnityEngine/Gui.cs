@@ -147,7 +147,7 @@ namespace UnityEngine
                 foreach (var r in Runs)
                 {
                     paint.Color = r.Color;
-                    canvas.DrawText(r.Text, r.X, r.Y, r.Font, paint);
+                    canvas.DrawText(r.Text, r.X, r.Y, SKTextAlign.Left, r.Font, paint);
                 }
                 return;
             }

@@ -20,7 +20,6 @@ namespace UnityEngine
         }
 
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : default;
     }
 
     public sealed class Mesh : Object
@@ -150,7 +149,6 @@ namespace UnityEngine
         public Material sharedMaterial { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool enabled { get; set; } = true;
 
         // World-space bounds; renderers without a mesh are a point at the transform.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -160,7 +158,7 @@ namespace UnityEngine
         {
             get
             {
-                if (!enabled || !gameObject.activeInHierarchy) return false;
+                if (!gameObject.activeInHierarchy) return false;
                 var cam = Camera.main;
                 return cam != null && cam.Sees(bounds);
             }
@@ -263,14 +261,6 @@ namespace UnityEngine
             this.keys = (Keyframe[])keys.Clone();
             Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time));
         }
-
-        // Linear between keys, held flat outside them.
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            Curves.Segment(keys, k => k.time, time, out int i, out float f);
-            return f == 0f ? keys[i].value : keys[i].value + (keys[i + 1].value - keys[i].value) * f;
-        }
     }
 
     public struct GradientColorKey
@@ -302,38 +292,6 @@ namespace UnityEngine
         {
             get => (GradientAlphaKey[])alphas.Clone();
             set { alphas = (GradientAlphaKey[])value.Clone(); Array.Sort(alphas, (a, b) => a.time.CompareTo(b.time)); }
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            float a = 1f;
-            if (colors.Length > 0)
-            {
-                Curves.Segment(colors, k => k.time, time, out int i, out float f);
-                c = f == 0f ? colors[i].color : Color.Lerp(colors[i].color, colors[i + 1].color, f);
-            }
-            if (alphas.Length > 0)
-            {
-                Curves.Segment(alphas, k => k.time, time, out int i, out float f);
-                a = f == 0f ? alphas[i].alpha : alphas[i].alpha + (alphas[i + 1].alpha - alphas[i].alpha) * f;
-            }
-            c.a = a;
-            return c;
-        }
-    }
-
-    static class Curves
-    {
-        // Finds key i and fraction f towards key i + 1 for time t in keys sorted by time (f = 0 when clamped).
-        internal static void Segment<T>(T[] keys, Func<T, float> time, float t, out int i, out float f)
-        {
-            i = 0; f = 0f;
-            if (keys.Length < 2 || t <= time(keys[0])) return;
-            if (t >= time(keys[^1])) { i = keys.Length - 1; return; }
-            while (time(keys[i + 1]) < t) i++;
-            float t0 = time(keys[i]), t1 = time(keys[i + 1]);
-            f = t1 > t0 ? (t - t0) / (t1 - t0) : 0f;
         }
     }
 
