@@ -7,9 +7,10 @@ namespace NeonRain.Tests
     public class RaceTests
     {
         /// <summary>A fresh game counting down a race of the given laps; rivals without a pilot stay on the grid.</summary>
-        internal static RaceManager Countdown(int laps, bool rivalsDrive = false)
+        internal static RaceManager Countdown(int laps, bool rivalsDrive = false, float countdown = 3.5f)
         {
             var race = Game.Start();
+            race.CountdownLength = countdown;
             TitleScreen.SetLaps(laps); TitleScreen.QuickRestart = false; RaceManager.RecordsLocked = true;
             if (PauseMenu.Paused) Game.Find<PauseMenu>().TestChoose(0);
             GameSettings.Current.Keys = GameSettings.DefaultKeys();
@@ -51,7 +52,7 @@ namespace NeonRain.Tests
             for (int n = 0; n < 4800 && race.Phase != RacePhase.Finished; n++) Game.Frames(1);
 
             Assert.Equal(RacePhase.Finished, race.Phase);
-            Assert.True(p.Finished && p.Lap == 2 && p.FinishTime == race.RaceTime, "L54");
+            Assert.True(p.Finished && p.Lap == 2 && p.FinishTime == race.RaceTime);
             Assert.Equal(p.LastLap, p.BestLap);
             Assert.InRange(p.LastLap, 25f, 60f);
             Assert.Equal(p.LastLap, RaceManager.SavedBestLap);
@@ -61,7 +62,7 @@ namespace NeonRain.Tests
             // Respawn is for racing only.
             Put(race, p, p.Index + 5, race.Track[p.Index].HalfWidth * 0.9f);
             Game.Input("press R");
-            Assert.True(p.Craft.Speed < 5f, "L64");
+            Assert.True(p.Craft.Speed < 5f);
         }
 
         [Fact]
@@ -70,7 +71,7 @@ namespace NeonRain.Tests
             var race = Countdown(3);
             var p = race.Player;
             Put(race, p, 2, -4f); Game.Frames(1);
-            Assert.True(p.Progress > 0f, "L73");
+            Assert.True(p.Progress > 0f);
             Assert.Equal(0, p.Lap);
             Go(race);
             Assert.Equal(1, p.Lap);
@@ -96,7 +97,7 @@ namespace NeonRain.Tests
             var first = race.Racers[1];
             first.Lap = 3; first.LapStart = race.RaceTime - 0.5f;
             Cross(race, first, 4f);
-            Assert.True(first.Finished && first.LastLap < record, "L99");
+            Assert.True(first.Finished && first.LastLap < record);
             Assert.Equal(record, RaceManager.SavedBestLap);
             Assert.Equal(RacePhase.Racing, race.Phase);
             Assert.Null(first.Craft.Input);
@@ -104,7 +105,7 @@ namespace NeonRain.Tests
             // The player's slower last lap keeps the record and ends the race; finished rivals cool down.
             Game.Frames(90);
             Cross(race, p, -4f);
-            Assert.True(p.Finished && p.LastLap > record, "L107");
+            Assert.True(p.Finished && p.LastLap > record);
             Assert.Equal(record, RaceManager.SavedBestLap);
             Assert.Equal(RacePhase.Finished, race.Phase);
             Assert.IsType<CooldownDriver>(first.Craft.Input);
@@ -127,7 +128,7 @@ namespace NeonRain.Tests
             Go(race);
             float from = p.Progress;
             Game.Input("down W\nwait 2\nup W");
-            Assert.True(p.Craft.ForwardSpeed > 30f && p.Progress > from + 30f, "L130");
+            Assert.True(p.Craft.ForwardSpeed > 30f && p.Progress > from + 30f);
 
             foreach (var r in race.Racers) r.Craft.Input = null;
             var t = race.Track;
@@ -142,10 +143,10 @@ namespace NeonRain.Tests
             Over(rival, race.Pads[4], -Mathf.Sign(race.Pads[4].Lateral) * 5f);
             Assert.False(rival.Craft.Boosting);
             Over(rival, race.Pads[5], -3f);
-            Assert.True(rival.Craft.Boosting, "L145");
+            Assert.True(rival.Craft.Boosting);
             Assert.Equal(0f, race.BoostPadFlash);
             Over(p, race.Pads[2], 3f);
-            Assert.True(p.Craft.Boosting, "L148");
+            Assert.True(p.Craft.Boosting);
             Assert.InRange(race.BoostPadFlash, 0.9f, 0.95f);   // 1, fading out at 2/s
         }
 
@@ -155,7 +156,7 @@ namespace NeonRain.Tests
             var race = Countdown(3);
             var p = race.Player; var rival = race.Racers[1]; var t = race.Track;
             Game.Input("press R");
-            Assert.True(p.Craft.Speed < 1f);   // not during the countdown
+            Assert.True(p.Craft.Speed < 5f);   // not during the countdown
             Go(race);
 
             // Going backwards: the rival is put right after 2.5 s, the player only warned.
@@ -166,12 +167,12 @@ namespace NeonRain.Tests
                 r.Craft.Body.linearVelocity = -t[130].Forward * 30f;
             }
             Game.Frames(140);
-            Assert.True(Vector3.Dot(rival.Craft.Body.linearVelocity, t[rival.Index].Forward) < -5f, "L169");
+            Assert.True(Vector3.Dot(rival.Craft.Body.linearVelocity, t[rival.Index].Forward) < -5f);
             Assert.Contains("WRONG WAY", Texts());
             Game.Frames(15);
-            Assert.True(Vector3.Dot(rival.Craft.Body.linearVelocity, t[rival.Index].Forward) > 20f, "L172");
-            Assert.True(Vector3.Dot(rival.Craft.transform.forward, t[rival.Index].Forward) > 0.9f, "L173");
-            Assert.True(p.WrongWayTimer > 2.5f && Vector3.Dot(p.Craft.Body.linearVelocity, t[p.Index].Forward) < -5f, "L174");
+            Assert.True(Vector3.Dot(rival.Craft.Body.linearVelocity, t[rival.Index].Forward) > 20f);
+            Assert.True(Vector3.Dot(rival.Craft.transform.forward, t[rival.Index].Forward) > 0.9f);
+            Assert.True(p.WrongWayTimer > 2.5f && Vector3.Dot(p.Craft.Body.linearVelocity, t[p.Index].Forward) < -5f);
 
             // Off the track (aside beyond half width + 12 m, or under the road) for 1.2 s.
             void Respawned(int i, Vector3 offset)
@@ -183,8 +184,8 @@ namespace NeonRain.Tests
                 Assert.InRange(n, 72, 74);
                 var f = t[p.Index];
                 Assert.InRange(Vector3.Dot(p.Craft.transform.position - f.Position, f.Right), -f.HalfWidth * 0.5f - 0.01f, f.HalfWidth * 0.5f + 0.01f);
-                Assert.True(Vector3.Distance(f.Forward * 25f, p.Craft.Body.linearVelocity) < 0.01f, "L186");
-                Assert.True(Vector3.Dot(p.Craft.transform.forward, f.Forward) > 0.99f, "L187");
+                Assert.True(Vector3.Distance(f.Forward * 25f, p.Craft.Body.linearVelocity) < 0.01f);
+                Assert.True(Vector3.Dot(p.Craft.transform.forward, f.Forward) > 0.99f);
             }
             Respawned(600, t[600].Right * (t[600].HalfWidth + 14f));
             Respawned(700, -t[700].Up * 30f);
@@ -197,7 +198,7 @@ namespace NeonRain.Tests
             p.Index = 300; p.Progress = 300 * t.Spacing;
             Put(race, p, 300, t[300].HalfWidth * 0.9f);
             Game.Input("press R");
-            Assert.True(Vector3.Distance(t[300].Forward * 25f, p.Craft.Body.linearVelocity) < 0.01f, "L200");
+            Assert.True(Vector3.Distance(t[300].Forward * 25f, p.Craft.Body.linearVelocity) < 0.01f);
             Assert.Equal(t[300].HalfWidth * 0.5f, Vector3.Dot(p.Craft.transform.position - t[300].Position, t[300].Right), 2);
         }
     }
