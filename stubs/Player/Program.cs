@@ -14,8 +14,21 @@ namespace Player
         public static int Main(string[] args)
         {
             Scene.Load();
-            Run(Console.IsInputRedirected ? Console.In : null);
+            if (Console.IsInputRedirected) Run(Console.In);
+            else RunTyped();
             return 0;
+        }
+
+        /// <summary>From a terminal, lines typed while the game runs are taken between frames.</summary>
+        static void RunTyped()
+        {
+            var typed = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            new System.Threading.Thread(() => { for (string l; (l = Console.ReadLine()) != null;) typed.Enqueue(l); }) { IsBackground = true }.Start();
+            while (!Engine.QuitRequested)
+            {
+                if (typed.TryDequeue(out string line)) Execute(line.Trim());
+                else Engine.Frame();
+            }
         }
 
         /// <summary>Runs frames until the game quits; commands are taken in order as they come, and without any the game runs on by itself.</summary>
