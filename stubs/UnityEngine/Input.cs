@@ -115,7 +115,6 @@ namespace UnityEngine.InputSystem
         public KeyControl pageUpKey => keys[(int)Key.PageUp];
         public KeyControl pageDownKey => keys[(int)Key.PageDown];
         public KeyControl leftShiftKey => keys[(int)Key.LeftShift];
-        public KeyControl rightShiftKey => keys[(int)Key.RightShift];
     }
 
     /// <summary>No pad is attached here, so current stays null; the controls work if one ever is.</summary>
@@ -170,7 +169,7 @@ namespace UnityEngine.InputSystem
                 else if (wentDown.Contains(key)) releaseNext.Add(key);
                 else c.Set(false);
             }
-            kb.shiftKey.Set(kb.leftShiftKey.pressed || kb.rightShiftKey.pressed);
+            kb.shiftKey.Set(kb.leftShiftKey.pressed || kb[Key.RightShift].pressed);
         }
 
         public static void Reset()

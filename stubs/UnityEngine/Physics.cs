@@ -91,7 +91,7 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        static readonly Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
         const float CellSize = 8f, ContactOffset = 0.04f, Skin = 0.01f, BounceThreshold = 2f;
         internal static readonly List<Collider> colliders = new List<Collider>();

@@ -209,8 +209,7 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;   // vertical, degrees
-        public float nearClipPlane { get; set; } = 0.1f;
-        public float farClipPlane { get; set; } = 2000f;
+        internal const float nearClipPlane = 0.1f, farClipPlane = 2000f;
 
         static Camera cached;
         static int cachedFrame = -1;
@@ -336,7 +335,6 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(this);
         public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
 
-        public bool isPlaying => playing;
 
         public void Play(bool withChildren = true) => SetPlaying(true, withChildren);
 
@@ -479,7 +477,7 @@ namespace UnityEngine.Rendering
 
     public class VolumeProfile : ScriptableObject
     {
-        public List<VolumeComponent> components = new List<VolumeComponent>();
+        internal readonly List<VolumeComponent> components = new List<VolumeComponent>();
 
         public bool TryGet<T>(out T component) where T : VolumeComponent
         {
