@@ -75,6 +75,8 @@ namespace NeonRain.Tests
             Assert.Equal(0, p.Lap);
             Go(race);
             Assert.Equal(1, p.Lap);
+            Assert.Contains(Texts(), t => t.StartsWith("+") && t.EndsWith("s"));   // the rivals on the grid are behind
+            Assert.DoesNotContain(Texts(), t => t.StartsWith("-") && t.EndsWith("s"));
 
             Game.Frames(60);
             float start = p.LapStart;
@@ -148,6 +150,26 @@ namespace NeonRain.Tests
             Over(p, race.Pads[2], 3f);
             Assert.True(p.Craft.Boosting);
             Assert.InRange(race.BoostPadFlash, 0.9f, 0.95f);   // 1, fading out at 2/s
+        }
+
+        [Fact]
+        public void OneAirbrakeKeepsTheGripThatBothTogetherLetGo()
+        {
+            var race = Countdown(3);
+            var p = race.Player; var t = race.Track;
+            Go(race);
+            float Slip(string keys)
+            {
+                p.Index = 100; p.Progress = 100 * t.Spacing;
+                Put(race, p, 100);
+                p.Craft.Body.linearVelocity = t[100].Forward * 40f + t[100].Right * 10f;
+                Game.Input(keys + "\nwait 0.3");
+                float slip = Mathf.Abs(Vector3.Dot(p.Craft.Body.linearVelocity, p.Craft.transform.right));
+                Game.Input("up Q\nup E");
+                return slip;
+            }
+            float one = Slip("down Q"), both = Slip("down Q\ndown E");
+            Assert.True(one < both * 0.6f, $"one airbrake {one} m/s, both {both} m/s");
         }
 
         [Fact]

@@ -31,8 +31,8 @@ namespace NeonRain.Tests
             Assert.StartsWith("CONTINUE RACE|", Shown.Substring(Shown.IndexOf("CONTINUE RACE")));
             Assert.Contains("NEW RACE", Shown);
 
-            Game.Input("press Enter\nwait 0.4");
-            Assert.Equal(RacePhase.Countdown, title.Phase);
+            Game.Input("press Down\npress Down\npress Right\npress Up\npress Up\npress Enter\nwait 0.4");   // LAPS 5, then CONTINUE
+            Assert.Equal((RacePhase.Countdown, 3), (title.Phase, title.Laps));
             Assert.False(SaveGame.Exists);
             Assert.Equal(time, title.RaceTime);
             for (int i = 0; i < before.Count; i++)
@@ -45,6 +45,8 @@ namespace NeonRain.Tests
             for (int i = 0; i < 300 && title.Phase == RacePhase.Countdown; i++) Engine.Frame();
             Assert.Equal(RacePhase.Racing, title.Phase);
             Assert.Equal(speed, title.Player.Craft.Body.linearVelocity.magnitude, 0.5f);
+            Game.Input("press Escape\nwait 0.1\npress Down\npress Enter\nwait 0.1");   // RESTART RACE
+            Assert.Equal((RacePhase.Countdown, 3), (Game.Race.Phase, Game.Race.Laps));
         }
 
         [Fact]

@@ -39,5 +39,20 @@ namespace NeonRain.Tests
             Assert.NotNull(world.GetComponent<ResultsScreen>());
             Assert.NotNull(world.GetComponent<RaceAudio>());
         }
+
+        [Fact]
+        public void TheLeftRailIsCyanAndNoBuildingStandsOnTheRoad()
+        {
+            var race = Game.Start();
+            var mats = Game.Find<RaceWorld>().Materials;
+            Assert.Same(mats.RailCyan, GameObject.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).Single(m => m.name == "RailLeft").sharedMaterial);
+
+            var t = race.Track;
+            var corners = GameObject.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None).Where(m => m.name.StartsWith("City_Facades"))
+                .SelectMany(m => m.sharedMesh.vertices).Where(v => v.y < 0.01f).ToList();
+            Assert.NotEmpty(corners);
+            Assert.DoesNotContain(corners, v => Enumerable.Range(0, t.Count)
+                .Any(i => new Vector2(v.x - t[i].Position.x, v.z - t[i].Position.z).magnitude < t[i].HalfWidth));
+        }
     }
 }

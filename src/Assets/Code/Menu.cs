@@ -101,6 +101,7 @@ namespace NeonRain
                     if (pendingResume != null)
                     {
                         race.Resume(pendingResume);
+                        SetLaps(pendingResume.Laps);
                         SaveGame.Delete();
                     }
                     else race.BeginCountdown(LapChoices[lapChoice]);

@@ -157,7 +157,7 @@ namespace NeonRain
             Vector3 surfaceVel = Vector3.ProjectOnPlane(rb.linearVelocity, SurfaceUp);
             ForwardSpeed = Vector3.Dot(surfaceVel, fwdProjected);
             Vector3 lateralVel = surfaceVel - fwdProjected * ForwardSpeed;
-            float grip = Mathf.Lerp(Grip, DriftGrip, Mathf.Max(c.AirbrakeLeft, c.AirbrakeRight));
+            float grip = Mathf.Lerp(Grip, DriftGrip, Mathf.Min(c.AirbrakeLeft, c.AirbrakeRight));
             if (!grounded) grip *= 0.15f;
             Vector3 slipNow = lateralVel * (1f - Mathf.Exp(-grip * dt));
             rb.AddForce(-slipNow, ForceMode.VelocityChange);

@@ -296,10 +296,10 @@ namespace NeonRain
                     gap = string.Format("{0:+0.0;-0.0}s", r.FinishTime - p.FinishTime);
                 else
                 {
-                    float ds = (r.Progress - p.Progress) / pace;
+                    float ds = (p.Progress - r.Progress) / pace;
                     gap = Mathf.Abs(ds) >= 99.5f ? (ds > 0 ? "+LAP" : "-LAP") : string.Format("{0:+0.0;-0.0}s", ds);
                     if (Mathf.Abs(ds) < 1.5f)
-                        gapColor = ds > 0 ? new Color(1f, 0.4f, 0.4f) : new Color(0.4f, 1f, 0.6f); // within ~1.5s neighbours
+                        gapColor = ds < 0 ? new Color(1f, 0.4f, 0.4f) : new Color(0.4f, 1f, 0.6f); // within ~1.5s neighbours
                 }
                 NeonGui.Text(new Rect(340f, rowY + 2f, 100f, 28f), gap,
                     NeonGui.Derive(label, 17, TextAnchor.UpperRight), gapColor);

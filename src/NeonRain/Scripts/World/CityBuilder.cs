@@ -113,7 +113,7 @@ namespace NeonRain
 			if (!clearance.IsBoxClear(center, fwd, frontage * 0.5f, depth * 0.5f, 1.2f)) return;
 
 			Material facade = mats.Facades[rng.Next(mats.Facades.Length)];
-			AddBuilding(center, rot, new Vector3(frontage, height, depth), facade);
+			AddBuilding(center, rot, new Vector3(depth, height, frontage), facade);
 			clearance.AddBuilding(center, radius);
 
 			// Decorate the street-facing wall.

@@ -146,7 +146,7 @@ namespace NeonRain
             }
 
             body.Emit(root, "RailBody", mats.Metal, castShadows: true);
-            neonL.Emit(root, "RailLeft", mats.RailMagenta);
+            neonL.Emit(root, "RailLeft", mats.RailCyan);
             neonR.Emit(root, "RailMagenta", mats.RailMagenta);
 
             AddWallCollider(root, "WallLeft", wallL);
