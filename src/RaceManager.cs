@@ -173,7 +173,7 @@ namespace NeonRain
 
             // Did we cross the start/finish line? Forward progress past a lap boundary = new lap.
             int newLap = r.Progress >= 0f ? Mathf.FloorToInt(r.Progress / Track.Length) + 1 : 0;
-            if (newLap > r.Lap && Phase != RacePhase.Countdown)
+            if (newLap > r.Lap && Phase != RacePhase.Countdown && !r.Finished)
             {
                 if (r.Lap >= 1)
                 {

@@ -103,6 +103,9 @@ namespace NeonRain.Tests
             Assert.Equal(record, RaceManager.SavedBestLap);
             Assert.Equal(RacePhase.Racing, race.Phase);
             Assert.Null(first.Craft.Input);
+            float firstBest = first.BestLap;
+            Game.Frames(30); Cross(race, first, 4f);   // a lap after its finish counts for nothing
+            Assert.Equal((4, firstBest), (first.Lap, first.BestLap));
 
             // The player's slower last lap keeps the record and ends the race; finished rivals cool down.
             Game.Frames(90);
