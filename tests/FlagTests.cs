@@ -11,12 +11,13 @@ namespace NeonRain.Tests
     /// <summary>The game's command-line jobs, each run as the README starts it: the player with the flag.</summary>
     public class FlagTests
     {
-        static (string log, int exit) Run(string args, string config = null)
+        static (string log, int exit) Run(string args, string config = null, string input = "")
         {
             var player = typeof(global::Player.Program).Assembly.Location;
             var psi = new ProcessStartInfo("dotnet", $"\"{player}\" {args}") { RedirectStandardOutput = true, RedirectStandardInput = true };
             psi.Environment["XDG_CONFIG_HOME"] = config ?? Directory.CreateTempSubdirectory("neonrain-cfg").FullName;
             using var p = Process.Start(psi);
+            p.StandardInput.Write(input);
             p.StandardInput.Close();
             string log = p.StandardOutput.ReadToEnd();
             Assert.True(p.WaitForExit(600_000), "the run ends by itself");
@@ -119,7 +120,7 @@ namespace NeonRain.Tests
         public void TrailerWritesFramesAndAudioOfTheSameLength()
         {
             string dir = Dir();
-            var (log, exit) = Run($"-neonTrailer {dir}");
+            var (log, exit) = Run($"-neonTrailer {dir}", input: "wait 15\nfocus off\n");
             Assert.Equal(0, exit);
             int frames = Directory.GetFiles(dir, "frame_*.jpg").Length;
             Assert.Contains($"Trailer captured: {frames} frames at 30 fps", log);
@@ -127,6 +128,7 @@ namespace NeonRain.Tests
             var (_, seconds, rms) = Wav(Path.Combine(dir, "trailer_audio.wav"));
             Assert.InRange(seconds, frames / 30f - 0.5f, frames / 30f + 0.5f);
             Assert.True(rms > 0.02);
+            Assert.True(Drawn(Path.Combine(dir, "frame_00600.jpg")) < 0.01);   // the race runs on, no pause menu over it
             using var endCard = SKBitmap.Decode(Path.Combine(dir, $"frame_{frames - 10:00000}.jpg"));
             Assert.Equal(1920, endCard.Width);
         }

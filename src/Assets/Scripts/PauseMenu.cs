@@ -62,7 +62,7 @@ namespace NeonRain
         // Alt-tab (or otherwise losing window focus) pauses the race.
         private void OnApplicationFocus(bool focused)
         {
-            if (focused || Paused || !CanPause || AutoCapture.Requested(out _)) return;
+            if (focused || Paused || !CanPause || AutoCapture.Requested(out _) || TrailerCapture.Requested(out _)) return;
             // The self-tests' fake window deactivation must not pause the race.
             if (SaveResumeTest.Running) return;
             if (ResultsTest.Running) return;

@@ -146,7 +146,7 @@ namespace NeonRain
             Interlocked.Increment(ref pendingWrites);
             UnityEngine.Rendering.AsyncGPUReadback.Request(grab, 0, TextureFormat.RGBA32, req =>
             {
-                if (req.hasError) { Interlocked.Decrement(ref pendingWrites); return; }
+                if (req.hasError) { dropped++; Interlocked.Decrement(ref pendingWrites); return; }
                 byte[] pixels = req.GetData<byte>(0).ToArray();
                 Task.Run(() =>
                 {
