@@ -24,7 +24,7 @@ namespace NeonRain
                 if (args[i] == "-neonCapture")
                 {
                     dir = i + 1 < args.Length && !args[i + 1].StartsWith("-") ? args[i + 1]
-                          : System.IO.Path.Combine(Application.persistentDataPath, "Captures");
+                          : Path.Combine(Application.persistentDataPath, "Captures");
                     return true;
                 }
             return false;
@@ -41,10 +41,10 @@ namespace NeonRain
                 // Development hook: injected records let validation check the faster-car
                 // and slower-car ghost windows without waiting out a full hot lap.
                 if (args[i] == "-neonSetRecord" &&
-                    float.TryParse(args[i + 1], NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float record))
+                    float.TryParse(args[i + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out float record))
                 {
-                    if (record > 0f) PlayerPrefs.SetFloat("NeonRain.BestLap", record);
-                    else PlayerPrefs.DeleteKey("NeonRain.BestLap");
+                    if (record > 0f) PlayerPrefs.SetFloat(RaceManager.BestLapKey, record);
+                    else PlayerPrefs.DeleteKey(RaceManager.BestLapKey);
                     PlayerPrefs.Save();
                     Debug.Log(string.Format("[NeonRain] Track record set to {0:F3}", record));
                 }

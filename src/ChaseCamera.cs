@@ -94,8 +94,7 @@ namespace NeonRain
             float lean = -Target.LastControls.Steer * 2.5f;
             shake = Mathf.MoveTowards(shake, 0f, dt * 1.6f);
             // Camera shake can be switched off in the settings.
-            bool shakeEnabled = GameSettings.Current.CameraShake;
-            float mShake = shakeEnabled ? 1f : 0f;
+            float mShake = GameSettings.Current.CameraShake ? 1f : 0f;
             float tr = Time.time * 28f;
             Quaternion shakeRot = Quaternion.Euler(
                 (Mathf.PerlinNoise(tr, 0f) - 0.5f) * shake * mShake * 4f,

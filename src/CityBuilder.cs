@@ -186,8 +186,8 @@ namespace NeonRain
 				if (maxChars >= 3)
 				{
 					string word = GlyphAtlas.Pick(GlyphAtlas.BannerWords, maxChars, rng);
-					float base_ = Range(4.8f, 5.8f); // above the fence/door line
-					AddSignPanel(facadeBottom + normal * 0.25f + Vector3.up * base_,
+					float baseHeight = Range(4.8f, 5.8f); // above the fence/door line
+					AddSignPanel(facadeBottom + normal * 0.25f + Vector3.up * baseHeight,
 						normal, Vector3.up, word, letter);
 				}
 			}
@@ -348,9 +348,9 @@ namespace NeonRain
 			{
 				Vector3 sideNormal = along * s;
 				Vector3 onPlate = center + sideNormal * 0.115f;
-				Vector3 up = Vector3.Cross(sideNormal, Vector3.up).normalized;
+				Vector3 right = Vector3.Cross(sideNormal, Vector3.up).normalized;
 				AddText(gb, onPlate, sideNormal, Vector3.up, word, letter, horizontal: false);
-				AddFrame(gb, onPlate, sideNormal, Vector3.up, up, w, h);
+				AddFrame(gb, onPlate, sideNormal, Vector3.up, right, w, h);
 			}
 			RequestLight(center + facadeNormal * 1.5f, mats.NeonColors[variant], 3000f + word.Length * 400f, 18f);
 		}

@@ -18,7 +18,7 @@ namespace NeonRain
             EnsureMeshes();
             var go = new GameObject(name);
             go.transform.SetParent(parent, false);
-            var rb = go.AddComponent<Rigidbody>();
+            go.AddComponent<Rigidbody>();
             var col = go.AddComponent<BoxCollider>();
             col.size = new Vector3(2.9f, 0.7f, 6.2f);
             col.center = new Vector3(0f, 0.10f, 0.10f);

@@ -57,8 +57,8 @@ namespace NeonRain
             // Trails/spray/data-rain scale with speed and boost.
             bool fast = craft.ForwardSpeed > 25f;
             foreach (var trail in trails) { trail.emitting = fast; trail.time = Mathf.Lerp(0.12f, 0.45f, craft.BoostBlend); }
-            var sStray = spray.emission;
-            sStray.rateOverTime = craft.Grounded ? Mathf.Lerp(0f, 220f, speed01) : 0f;
+            var sSpray = spray.emission;
+            sSpray.rateOverTime = craft.Grounded ? Mathf.Lerp(0f, 220f, speed01) : 0f;
             var sRain = dataRain.emission;
             sRain.rateOverTime = craft.BoostBlend * 1600f;
         }

@@ -75,7 +75,7 @@ namespace NeonRain
 
     public static class FlagBuilder
     {
-        const float FlagWidth = 3.0f, FlagHeight = 1.5789474f;   // 1.9:1
+        const float FlagWidth = 3.0f, FlagHeight = FlagWidth / 1.9f;   // 1.9:1
         private static readonly Vector3 Wind = new Vector3(0.8f, 0, 0.6f).normalized;
 
         public static void Build(TrackSpline track, WorldMaterials mats, Transform parent,

@@ -24,7 +24,7 @@ namespace NeonRain
         public int FrameCapIndex;
         /// <summary>Waits for the monitor's refresh before presenting a frame; off presents immediately.</summary>
         public bool VSync = true;
-        /// <summary>Index into Unity&apos;s quality levels; -1 keeps whatever the project defaults to.</summary>
+        /// <summary>Index into Unity's quality levels; -1 keeps whatever the project defaults to.</summary>
         public int QualityLevel = -1;
         public bool Dlss = true;
         public bool MotionBlur = true;

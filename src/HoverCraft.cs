@@ -170,8 +170,8 @@ namespace NeonRain
             }
 
             float thrust = Thrust + (Boosting ? BoostThrust : 0f);
-            float topSub = Boosting ? BoostMaxSpeed : MaxSpeed;
-            float aero = thrust / (topSub * topSub);
+            float topSpeed = Boosting ? BoostMaxSpeed : MaxSpeed;
+            float aero = thrust / (topSpeed * topSpeed);
             float accel = c.Throttle * thrust - aero * ForwardSpeed * Mathf.Abs(ForwardSpeed);
             if (c.Throttle < 0.05f) accel -= ForwardSpeed * 0.08f; // coast drag
             if (c.Brake > 0.05f)
@@ -187,7 +187,6 @@ namespace NeonRain
         void OnCollisionEnter(Collision collision)
         {
             // Estimate impact strength from the separating speed along contacts.
-            float strength = 0f;
             Vector3 normal = Vector3.zero;
             for (int i = 0; i < collision.contactCount; i++)
             {
@@ -195,7 +194,7 @@ namespace NeonRain
                 normal += cp.normal;
             }
             normal.Normalize();
-            strength = Mathf.Abs(Vector3.Dot(collision.relativeVelocity, normal));
+            float strength = Mathf.Abs(Vector3.Dot(collision.relativeVelocity, normal));
             if (strength > 4f)
             {
                 rb.linearVelocity *= Mathf.Lerp(0.97f, 0.7f, Mathf.InverseLerp(4f, 40f, strength));

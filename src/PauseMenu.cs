@@ -69,7 +69,7 @@ namespace NeonRain
             SetPaused(true);
         }
 
-        // Test-surface entry points, so the ResultsTest driver can script a race end -> save -> reload
+        // Test-surface entry points, so the SaveResumeTest driver can script a race end -> save -> reload
         // without synthesising key events. TestChoose goes through the exact Activate path the
         // key handler uses.
         public void TestOpen() => SetPaused(true);

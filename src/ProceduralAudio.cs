@@ -26,7 +26,7 @@ namespace NeonRain
             var r = new float[n + xfade];
             // Two layers: a lowpassed noise floor with independent noise in each ear for width,
             // plus many tiny random impacts scattered across the loop.
-            float l1 = 0f, l2 = 0f, r1 = 0f, r2 = 0f;
+            float l1 = 0f, r1 = 0f;
             float lLp = 0f, rLp = 0f;
             for (int i = 0; i < l.Length; i++)
             {
@@ -35,9 +35,9 @@ namespace NeonRain
                 lLp += (nl - lLp) * 0.03f;
                 rLp += (nr - rLp) * 0.03f;
                 l1 += (nl - l1) * 0.5f;
-                l2 += (nr - l2) * 0.5f;
+                r1 += (nr - r1) * 0.5f;
                 float hl = nl - l1;
-                float hr = nr - l2;
+                float hr = nr - r1;
                 float swell = 0.85f + 0.15f * Mathf.Sin(i / (float)Rate * 0.7f);
                 l[i] = (lLp * 1.6f + hl * 0.35f) * swell;
                 r[i] = (rLp * 1.6f + hr * 0.35f) * swell;
@@ -60,16 +60,16 @@ namespace NeonRain
                 }
             }
             // Interleaved stereo buffer: first xfade samples blend with the tail past the loop body so the seam is inaudible.
-            var mono = new float[n * 2];
+            var stereo = new float[n * 2];
             for (int i = 0; i < n; i++)
             {
                 float w = 1f, m = 0f;
                 if (i < xfade) { w = i / (float)xfade; m = 1f - w; }
-                mono[i * 2 + 0] = (l[i] * w + l[n + i % xfade] * m) * 0.5f;
-                mono[i * 2 + 1] = (r[i] * w + r[n + i % xfade] * m) * 0.5f;
+                stereo[i * 2 + 0] = (l[i] * w + l[n + i % xfade] * m) * 0.5f;
+                stereo[i * 2 + 1] = (r[i] * w + r[n + i % xfade] * m) * 0.5f;
             }
             var clip = AudioClip.Create("RainLoop", n, 2, Rate, false);
-            clip.SetData(mono, 0);
+            clip.SetData(stereo, 0);
             return clip;
         }
 

@@ -77,7 +77,7 @@ namespace NeonRain
 
             float targetRain = race.Track[player.Index].Zone switch
             {
-                default(TrackZone) => 0.5f,
+                TrackZone.Avenue => 0.5f,
                 TrackZone.Alley => 0.62f,
                 _ => 0.36f
             };

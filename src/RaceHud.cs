@@ -83,8 +83,8 @@ namespace NeonRain
             NeonGui.Glow(pos, player.Position + "<size=40>/" + Race.Racers.Count + "</size>",
                 NeonGui.Derive(big, 0, TextAnchor.UpperLeft, null, true), Magenta);
 
-            int completed = Mathf.Clamp(player.Lap, 1, Race.Laps);
-            NeonGui.Text(new Rect(55f, 150f, 400f, 50f), "LAP " + completed + "/" + Race.Laps,
+            int lap = Mathf.Clamp(player.Lap, 1, Race.Laps);
+            NeonGui.Text(new Rect(55f, 150f, 400f, 50f), "LAP " + lap + "/" + Race.Laps,
                 NeonGui.WithDisplayFont(NeonGui.Derive(mid, 36, null, FontStyle.Normal)), Color.white);
             float lapFraction = player.Progress <= 0f ? 0f : Mathf.Repeat(player.Progress, Race.Track.Length) / Race.Track.Length;
             if (player.Finished) lapFraction = 1f;

@@ -257,12 +257,12 @@ namespace NeonRain
         /// <summary>Rivals still out on the track when the results open get a time by extrapolation.</summary>
         public void FinalizeResults()
         {
-            float race = Laps * Track.Length;
+            float raceDistance = Laps * Track.Length;
             foreach (var r in Racers)
             {
                 if (r.Finished) continue;
                 float pace = Mathf.Max(30f, r.Progress / Mathf.Max(RaceTime, 1f));
-                r.FinishTime = RaceTime + Mathf.Max(0f, race - r.Progress) / pace;
+                r.FinishTime = RaceTime + Mathf.Max(0f, raceDistance - r.Progress) / pace;
                 r.Finished = true;
                 r.FinishEstimated = true;
                 Park(r);

@@ -88,17 +88,17 @@ namespace NeonRain
                 if (r.Craft.Input is AIDriver ai) ai.Leader = player;
             }
 
-            var matCam = MainCamera != null ? MainCamera : Camera.main;
-            var chase = matCam.gameObject.GetOrAdd<ChaseCamera>();
+            var mainCam = MainCamera != null ? MainCamera : Camera.main;
+            var chase = mainCam.gameObject.GetOrAdd<ChaseCamera>();
             chase.BoostVolume = BoostVolume;
             chase.AttachTo(player);
-            matCam.gameObject.GetOrAdd<RainSystem>().Init(matCam.transform, player.Body, spline, Materials.RainStreak, Materials.Splash);
+            mainCam.gameObject.GetOrAdd<RainSystem>().Init(mainCam.transform, player.Body, spline, Materials.RainStreak, Materials.Splash);
 
             var hud = gameObject.AddComponent<RaceHud>();
             hud.Race = race;
 
-            gameObject.AddComponent<RaceAudio>().Init(race, matCam.transform);
-            gameObject.AddComponent<TitleScreen>().Init(race, chase, matCam.transform, CitySeed);
+            gameObject.AddComponent<RaceAudio>().Init(race, mainCam.transform);
+            gameObject.AddComponent<TitleScreen>().Init(race, chase, mainCam.transform, CitySeed);
             gameObject.AddComponent<PauseMenu>().Init(race, CitySeed);
             gameObject.AddComponent<ResultsScreen>().Init(race);
 
@@ -107,15 +107,15 @@ namespace NeonRain
             // Title screen capture.
             if (AutoCapture.TitleShotRequested(out string shotDir))
             {
-                var ac0 = gameObject.AddComponent<AutoCapture>();
-                ac0.StartCoroutine(ac0.TitleShot(shotDir));
+                var titleCapture = gameObject.AddComponent<AutoCapture>();
+                titleCapture.StartCoroutine(titleCapture.TitleShot(shotDir));
             }
 
             // Settings panel capture.
             if (AutoCapture.SettingsShotRequested(out string settingsDir))
             {
-                var ac1 = gameObject.AddComponent<AutoCapture>();
-                ac1.StartCoroutine(ac1.SettingsShots(settingsDir));
+                var settingsCapture = gameObject.AddComponent<AutoCapture>();
+                settingsCapture.StartCoroutine(settingsCapture.SettingsShots(settingsDir));
             }
 
             if (AutoCapture.Requested(out string capDir))

@@ -118,12 +118,12 @@ namespace NeonRain
 
             // Far layer sits 26m above the camera, lead slightly ahead of travel.
             streaks.transform.position = cam.position + vel * 0.55f + Vector3.up * 26f;
-            var e1 = streaks.emission;
-            e1.rateOverTime = 19000f * Intensity;
+            var farEmission = streaks.emission;
+            farEmission.rateOverTime = 19000f * Intensity;
 
             nearStreaks.transform.position = cam.position + vel * 0.2f + Vector3.up * 9f;
-            var e2 = nearStreaks.emission;
-            e2.rateOverTime = 4000f * Intensity;
+            var nearEmission = nearStreaks.emission;
+            nearEmission.rateOverTime = 4000f * Intensity;
 
             EmitSplashes(vel);
         }

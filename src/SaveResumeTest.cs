@@ -73,7 +73,7 @@ namespace NeonRain
             float savedTime = Race.RaceTime;
             float savedProgress = Race.Player.Progress;
             int savedLap = Race.Player.Lap;
-            pause.TestChoose(3);                             // Save & Quit
+            pause.TestChoose(PauseMenu.ItemSaveAndQuit);
             yield return new WaitForSecondsRealtime(4f);
             Debug.Log($"[NeonRain] TEST save file exists: {SaveGame.Exists}, timeScale {Time.timeScale}, audio paused {AudioListener.pause}");
 
@@ -89,12 +89,12 @@ namespace NeonRain
             Debug.Log($"[NeonRain] TEST restore matches save: {match}; save consumed: {!SaveGame.Exists}");
 
             // Check that the restored racers carry their speed.
-            float peakKmh = 0f;
+            float peakSpeed = 0f;
             foreach (RacerSnapshot s in race.Capture(0).Racers)
             {
-                peakKmh = Mathf.Max(peakKmh, s.Velocity.magnitude);
+                peakSpeed = Mathf.Max(peakSpeed, s.Velocity.magnitude);
             }
-            Debug.Log($"[NeonRain] TEST countdown capture keeps speed: {peakKmh > 1f} (max {peakKmh * 3.6f:F0} km/h); " +
+            Debug.Log($"[NeonRain] TEST countdown capture keeps speed: {peakSpeed > 1f} (max {peakSpeed * 3.6f:F0} km/h); " +
                       $"time format check: {NeonGui.FormatTime(59.9996f)}");
             yield return Shot("3_resume_countdown.png");
 
